@@ -1,0 +1,5 @@
+namespace com.Evvavio.TCA
+{
+    public enum ParamUsage { IN, OUT, RSET };
+
+}
