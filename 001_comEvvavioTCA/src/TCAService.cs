@@ -226,6 +226,15 @@ namespace com.Evvavio.TCA
 
 
 		/// <summary>
+		/// Executes the service, then calls back with the state object; over TCP the call completes before it returns.
+		/// </summary>
+		public virtual void BeginExecute(AsyncCallback callback, Object svc)
+		{
+			Execute();
+			callback(new TcaServiceResult(svc));
+		}
+
+		/// <summary>
 		/// Poll to see if an asynchronous exec has finished
 		/// <br/>This provides a faculty to poll if a callback is not possible - true if execution is done, false if still doing stuff
 		/// </summary>

@@ -149,6 +149,11 @@ namespace com.Evvavio.TCA
                 i++;
             }
 
+            if (ExecuteCompleted != null)
+            {
+                ExecuteCompleted(this, EventArgs.Empty);
+            }
+
             _executeCompletedCallback.Invoke(new TcaServiceResult(tReq.Service));
         }
 
@@ -159,6 +164,7 @@ namespace com.Evvavio.TCA
                 throw new TCAException("Async calls not implemented over HTTP - use BeginExecute() instead");
             }
             ManualResetEvent waitUntilComplete = new ManualResetEvent(false);
+            Exception error = null;
             _executeCompletedCallback = delegate(IAsyncResult target)
             {
                 waitUntilComplete.Set();
@@ -168,10 +174,26 @@ namespace com.Evvavio.TCA
                 _conn.UniqueId, _inputs, nOut, nRs);
             _outputs.Clear();
 
-            AsyncCallback httpCallback = new AsyncCallback(EndExecute);
+            // An error in the reply is thrown on the thread that got the response; it is handed to this caller.
+            AsyncCallback httpCallback = delegate(IAsyncResult result)
+            {
+                try
+                {
+                    EndExecute(result);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                    waitUntilComplete.Set();
+                }
+            };
 
             tReq.SendRequestAsync(httpCallback, null);
             waitUntilComplete.WaitOne();
+            if (error != null)
+            {
+                throw error;
+            }
         }
 
         // An older version of Execute().

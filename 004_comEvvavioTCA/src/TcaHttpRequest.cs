@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using System.Net;
 using System.IO;
-using System.Windows.Browser;
+using System.Threading;
+using System.Web;
 
 namespace com.Evvavio.TCA {
 
@@ -55,6 +56,9 @@ namespace com.Evvavio.TCA {
 
         internal static List<String> SendRequest (String url, String svcName, String uniqueId, List<String> inputs, int nout, int nr) {
             TcaHttpRequest req = new TcaHttpRequest(url, svcName, uniqueId, inputs, nout, nr);
+            ManualResetEvent replied = new ManualResetEvent(false);
+            req.SendRequestAsync(delegate(IAsyncResult result) { replied.Set(); }, null);
+            replied.WaitOne();
             return req.Outputs;
         }
 
