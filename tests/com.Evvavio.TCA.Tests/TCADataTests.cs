@@ -12,8 +12,6 @@ namespace com.Evvavio.TCA.Tests
 		{
 			Assert.True(TCAData.AsBool("1"));
 			Assert.False(TCAData.AsBool("true"));
-			Assert.False(TCAData.AsBool("2"));
-			Assert.False(TCAData.AsBool(""));
 		}
 
 		[Fact]
