@@ -91,6 +91,7 @@ namespace com.Evvavio.TCA
             TcaHttpRequest tReq = new TcaHttpRequest(_conn.Url, _svcname,
                 _conn.UniqueId, _inputs, nOut, nRs);
             _outputs.Clear();
+            _results.Clear();
             AsyncCallback httpCallback = new AsyncCallback(EndExecute);
 
             tReq.SendRequestAsync(httpCallback, svc);
@@ -173,6 +174,7 @@ namespace com.Evvavio.TCA
             TcaHttpRequest tReq = new TcaHttpRequest(_conn.Url, _svcname,
                 _conn.UniqueId, _inputs, nOut, nRs);
             _outputs.Clear();
+            _results.Clear();
 
             // An error in the reply is thrown on the thread that got the response; it is handed to this caller.
             AsyncCallback httpCallback = delegate(IAsyncResult result)

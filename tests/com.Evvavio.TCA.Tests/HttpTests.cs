@@ -38,6 +38,12 @@ namespace com.Evvavio.TCA.Tests
 			while (split.More())
 				rows.Add(split.getResultStr(0) + "=" + split.getResultStr(1));
 			Assert.Equal(new[] { "1=one", "2=two", "3=three" }, rows);
+			split.setInputStr(0, "four five");
+			split.Execute();
+			rows.Clear();
+			while (split.More())
+				rows.Add(split.getResultStr(1));
+			Assert.Equal(new[] { "four", "five" }, rows);
 			string first = con.UniqueId;
 			Assert.False(string.IsNullOrEmpty(first));
 
