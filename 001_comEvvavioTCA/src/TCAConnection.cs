@@ -62,21 +62,21 @@ namespace com.Evvavio.TCA
 			if (r == null) r = key.OpenSubKey("Software\\Wow6432Node\\Evvavio\\TCF_Client\\"+dsn);
 			// HostName and Port must both exist under the key; Port is stored in a form
 			// Convert.ToInt32 accepts.
-			if (r!=null) Connect(r.GetValue("HostName").ToString(),
+			if (r!=null) using (r) Connect(r.GetValue("HostName").ToString(),
 				Convert.ToInt32(r.GetValue("Port"))); 
 			else throw new TCANoClientException("Client not found");
 		}
 
 		/// <summary>
-		/// Connect to a TCA using a DSN specified (in the registry). Tries both HKEY_USERS and HKEY_LOCAL_MACHINE registry hives.
+		/// Connect to a TCA using a DSN specified (in the registry). Tries both HKEY_CURRENT_USER and HKEY_LOCAL_MACHINE registry hives.
 		/// </summary>
 		public virtual void Connect(string dsn)
 		{
-			// Lookup order is HKEY_USERS, then HKEY_LOCAL_MACHINE, then localhost:7563 when
+			// Lookup order is HKEY_CURRENT_USER, then HKEY_LOCAL_MACHINE, then localhost:7563 when
 			// neither holds the DSN.
 			try
 			{
-				ConnectKey(Registry.Users, dsn);
+				ConnectKey(Registry.CurrentUser, dsn);
 			}
 			catch (TCANoClientException)
 			{
@@ -184,11 +184,12 @@ namespace com.Evvavio.TCA
 
 				}
 				// Set only after a full handshake, so a thrown failure leaves the object
-				// disconnected.
+				// disconnected, with its socket closed.
 				connected = true;
 			}
 			catch (TCAException)
 			{
+				protocol.Close();
 				throw;
 			}
 			catch (System.Net.Sockets.SocketException e)
@@ -258,11 +259,13 @@ namespace com.Evvavio.TCA
 			}
 			catch(Exception e)
 			{
+				protocol.Close();
+				connected = false;
 				throw new TCAException(e.Message);			
 			}
 	
-			// Reached only when the exchange succeeded; on an exception the object still reports
-			// itself connected.
+			// Reached when the exchange succeeded; on an exception the catch above closes the
+			// socket and clears connected as well.
 			connected = false;
 		}
 	

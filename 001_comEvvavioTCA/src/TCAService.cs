@@ -26,8 +26,8 @@ namespace com.Evvavio.TCA
 		private ParamMap resultMap;
 
 		/// <summary>
-		/// en-US formatting keeps '.' as the decimal separator sent to the server whatever the
-		/// local culture is.
+		/// en-US formatting keeps '.' as the decimal separator of decimals and doubles sent to the
+		/// server whatever the local culture is.
 		/// </summary>
 		private static NumberFormatInfo numEnc = new CultureInfo("en-US",false).NumberFormat;
 
@@ -236,7 +236,7 @@ namespace com.Evvavio.TCA
 
 		/// <summary>
 		/// Poll to see if an asynchronous exec has finished
-		/// <br/>This provides a faculty to poll if a callback is not possible - true if execution is done, false if still doing stuff
+		/// <br/>This provides a faculty to poll if a callback is not possible - true while the service is still running, false once it is done and its outputs and results are read
 		/// </summary>
 		public virtual bool Poll()
 		{
@@ -380,7 +380,7 @@ namespace com.Evvavio.TCA
 		/// </summary>
 		public void setInputValue(string pname, string value)
 		{
-			setInputStr(findName(inParamNames,pname), value, TcaProtocol.StringEncoding);
+			inputs[findName(inParamNames,pname)] = TcaProtocol.StringEncoding.GetBytes(value);
 		}
 
 		/// <summary>
@@ -437,7 +437,7 @@ namespace com.Evvavio.TCA
 		/// </summary>
 		public void setInputDec(int pno, decimal value)
 		{
-			setInputStr(pno, Convert.ToString(value));
+			setInputStr(pno, Convert.ToString(value, numEnc));
 		}
 
 		/// <summary>
@@ -482,7 +482,7 @@ namespace com.Evvavio.TCA
 		public string getOutputValue(string pname)
 		{
 			int pno = findName(outParamNames, pname);
-			return getOutputStr(pno);
+			return TcaProtocol.StringEncoding.GetString(outputs[pno]);
 		}
 
 		private byte[] getOutputStrBytes(int clientpos)
@@ -698,11 +698,9 @@ namespace com.Evvavio.TCA
 					lo.Add(Convert.ToChar(1 + nnulls));
 					nnulls = 0;
 				}
-				// When the cap is hit, the current zero byte is written out as a plain char 0
-				// after the encoded run.
-				if (c == 0) nnulls = 0;
-				
-				if (c == 1) // escape the special null character
+				// When the cap is hit, the current zero byte starts the next run.
+				if (c == 0) nnulls = 1;
+				else if (c == 1) // escape the special null character
 				{
 					lo.Add(Convert.ToChar(1));
 					lo.Add(Convert.ToChar(1));

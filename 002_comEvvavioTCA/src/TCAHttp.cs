@@ -134,6 +134,15 @@ namespace com.Evvavio.TCA
             }
             catch (Exception ex)
             {
+                // An error reply carries no unique id to resume the session with, so it is ended
+                // here; a failure to end it leaves the first error as the one reported.
+                try
+                {
+                    conn.Disconnect(false);
+                }
+                catch (TCAException)
+                {
+                }
                 return new List<string> { ERROR, ex.Message };
             }
         }

@@ -54,6 +54,7 @@ namespace com.Evvavio.TCA
         {
             _conn = conn;
             _svcname = svcname;
+            _inputs = new List<string>();
             _outputs = new List<string>();
             _results = new List<string[]>();
             nOut = 0;

@@ -86,7 +86,7 @@ namespace com.Evvavio.TCA
 			RegistryKey  Rkey;
 			Rkey = key.OpenSubKey("Software\\Evvavio\\TCF_Client\\" + dsn);
 			if(Rkey != null) {
-				Connect(Rkey.GetValue("HostName").ToString(),Convert.ToInt32(Rkey.GetValue("Port")));
+				using(Rkey) Connect(Rkey.GetValue("HostName").ToString(),Convert.ToInt32(Rkey.GetValue("Port")));
 				return;
 			}
 			throw new TCANoClientException("Client not found");
@@ -102,7 +102,7 @@ namespace com.Evvavio.TCA
 			// other than TCANoClientException, such as a missing HostName value, are not caught
 			// here.
 			try {
-				ConnectKey(Registry.Users, dsn);
+				ConnectKey(Registry.CurrentUser, dsn);
 			} catch (TCANoClientException) {
 				try {
 					ConnectKey(Registry.LocalMachine, dsn);
@@ -187,9 +187,10 @@ namespace com.Evvavio.TCA
 					}
 				}
 				// Set only after the handshake and license check succeed, so a failed connect
-				// leaves the object unconnected.
+				// leaves the object unconnected, with its socket closed.
 				this.connected=true;
 			} catch (TCAException e) {
+				this.socket.Close();
 				throw e;
 			} catch (SocketException e) {
 				throw new TCAException("Connect problem. (" +
@@ -245,9 +246,13 @@ namespace com.Evvavio.TCA
 					}
 					this.socket.Close();
 				}
-			} catch(Exception e) {throw new TCAException(e.Message);}
-			// Runs only if the exchange and Close succeed; after an error the object still counts
-			// as connected.
+			} catch(Exception e) {
+				this.socket.Close();
+				this.connected=false;
+				throw new TCAException(e.Message);
+			}
+			// Runs only if the exchange and Close succeed; after an error the catch above closes
+			// the socket and clears connected as well.
 			this.connected=false;
 		}
 

@@ -356,8 +356,8 @@ namespace com.Evvavio.TCA
 		/// </summary>
 		public void setInputDec(int pno, decimal value)
 		{
-			// Uses the current culture, so the decimal separator depends on the machine settings.
-			this.setInputStr(pno,Convert.ToString(value));
+			// Formatted with a '.' separator whatever the machine settings are, as doubles are.
+			this.setInputStr(pno,Convert.ToString(value,numEnc));
 		}
 
 		/// <summary>
@@ -558,7 +558,7 @@ namespace com.Evvavio.TCA
 			for(int i=0;i<b.Length;i++) {
 				byte by=b[i];
 				// Runs are limited to 254 zeros so that 1+count fits in one byte. The 255th zero
-				// is written as a single literal 0 byte.
+				// starts the next run.
 				if(by==0 && nulls < 254) {
 					++nulls;
 				} else {
@@ -568,8 +568,8 @@ namespace com.Evvavio.TCA
 						nulls=0;
 					}
 					if(by==0)
-						nulls=0;
-					if(by==1) {
+						nulls=1;
+					else if(by==1) {
 						strs.Add(Convert.ToChar(1));
 						strs.Add(Convert.ToChar(1));
 					} else {

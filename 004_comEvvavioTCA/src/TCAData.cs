@@ -45,30 +45,30 @@ namespace com.Evvavio.TCA {
         
         //converting the ansi string to a binary array of bytes
         private static byte[] StrToBin (String s) {
-            List<char> ls = new List<char>();
+            List<byte> ls = new List<byte>();
             char[] chars = s.ToCharArray();
             for (int i=0; i < chars.Length; i++) 
             {
                 if (chars[i] != 1) {
-                    ls.Add(chars[i]);
+                    ls.Add((byte)chars[i]);
                 }
                 else {
                     // An escape char at the very end has no partner and is dropped.
                     i++;
                     if (i < chars.Length) {
                         if (chars[i] == 1) {
-                            ls.Add(chars[i]);
+                            ls.Add((byte)chars[i]);
                         }
                         else {
                             for (int j = 0; j < chars[i] - 1; j++) {
-                                ls.Add('\0');
+                                ls.Add(0);
                             }
                         }
                     }
                 }
             }
-            // Each char is UTF-8 encoded, so a char above 127 becomes more than one byte.
-            return strEnc.GetBytes(ls.ToArray());
+            // Each char stands for one byte value, 0 to 255.
+            return ls.ToArray();
         }
     }
 }

@@ -19,7 +19,7 @@ namespace com.Evvavio.TCA {
         private String name;
         private int handle;
         /// <summary>
-        /// en-US format so doubles are always sent with '.' as the decimal point.
+        /// en-US format so decimals and doubles are always sent with '.' as the decimal point.
         /// </summary>
         private static NumberFormatInfo numEnc = new CultureInfo("en-US").NumberFormat;
         private static Encoding strEnc = TCAConnection.defaultEncoding;
@@ -145,8 +145,8 @@ namespace com.Evvavio.TCA {
             setInputStr(pno, Convert.ToString(value));
         }
         public void setInputDec (int pno, decimal value) {
-            // Formatted with the current culture's number format, unlike doubles.
-            setInputStr(pno, Convert.ToString(value));
+            // Formatted with '.' as the decimal point, as doubles are.
+            setInputStr(pno, Convert.ToString(value, numEnc));
         }
         public void setInputDbl (int pno, double value) {
             // Fixed nine decimals, e.g. 2.5 is sent as "2.500000000"; digits past the ninth are
@@ -252,11 +252,12 @@ namespace com.Evvavio.TCA {
                         nullcount = 0;
                     }
 
+                    // A zero past the cap starts the next run.
                     if (x == 0) {
-                        nullcount = 0;
+                        nullcount = 1;
                     }
                     // A byte of value 1 is escaped as {1 1}
-                    if (x == 1) {
+                    else if (x == 1) {
                         ls.Add(Convert.ToChar(1));
                         ls.Add(Convert.ToChar(1));
                     }

@@ -32,9 +32,16 @@ namespace com.Evvavio.TCA {
         private bool complete = false;
         private AsyncCallback _callback;
         private Object _callback_svc;
+        private Exception _error;
 
         internal List<String> Outputs{
-            get {return _outputs;}
+            get {
+                // A failed call throws its error to whoever reads the reply.
+                if (_error != null) {
+                    throw _error;
+                }
+                return _outputs;
+            }
         }
 
         internal bool IsComplete {
@@ -99,8 +106,6 @@ namespace com.Evvavio.TCA {
             tempInput.Add(_uniqueId);
             tempInput.Add(Convert.ToString(_nout));
             tempInput.Add(Convert.ToString(_nr));
-            // Throws ArgumentNullException if IN was never declared, as the input list is then
-            // null.
             tempInput.AddRange(_inputs);
 
             _callback = callback;
@@ -111,9 +116,9 @@ namespace com.Evvavio.TCA {
             HttpWebRequest  req = (HttpWebRequest)WebRequest.Create(new Uri(_url));
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
-            // Continues in GotRequestStream then GotResponse; the callback runs only after the
-            // reply is parsed.
-            req.BeginGetRequestStream(new AsyncCallback(GotRequestStream), req);
+            // Continues in GotRequestStream then GotResponse; the callback runs once the reply is
+            // parsed or a step has failed.
+            req.BeginGetRequestStream(Guarded(GotRequestStream), req);
         }
 
         void GotRequestStream(IAsyncResult result) {
@@ -121,14 +126,13 @@ namespace com.Evvavio.TCA {
             using (Stream poststream = req.EndGetRequestStream(result)) {
                 poststream.Write(_buf, 0, _buf.Length);
             }
-            req.BeginGetResponse(new AsyncCallback(GotResponse), req);
+            req.BeginGetResponse(Guarded(GotResponse), req);
         }
 
         void GotResponse(IAsyncResult result) {
             HttpWebRequest req = (HttpWebRequest)result.AsyncState;
             using (HttpWebResponse rsp = (HttpWebResponse)req.EndGetResponse(result)) {
-                // Thrown on the response callback, so it does not reach the caller of
-                // SendRequestAsync.
+                // Handed to the callback by Guarded, and thrown from Outputs.
                 if (rsp.StatusCode != HttpStatusCode.OK) {
                     throw (new TCAException("Bad HTTP return code from tunnel : " + rsp.StatusDescription));
                 }
@@ -143,6 +147,24 @@ namespace com.Evvavio.TCA {
                     }
                 }
             }
+        }
+
+        // A step that fails still ends in the callback, with the error kept for Outputs; an error
+        // from the callback itself goes on as before.
+        AsyncCallback Guarded(AsyncCallback step) {
+            return delegate(IAsyncResult result) {
+                try {
+                    step(result);
+                }
+                catch (Exception e) {
+                    if (complete) {
+                        throw;
+                    }
+                    _error = e is TCAException ? e : new TCAException(e.Message, e);
+                    complete = true;
+                    _callback(this);
+                }
+            };
         }
         #region IAsyncResult Members
 

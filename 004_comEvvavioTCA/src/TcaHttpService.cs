@@ -26,6 +26,7 @@ namespace com.Evvavio.TCA {
         internal TcaHttpService (TcaHttpConnection conn, String svcname) {
             _conn = conn;
             _svcname = svcname;
+            _inputs = new List<String>();
             _outputs = new List<String>();
             _results = new List<String[]>();
         }
@@ -63,6 +64,7 @@ namespace com.Evvavio.TCA {
             _executeCompletedCallback = callback;
             TcaHttpRequest req = new TcaHttpRequest(_conn.Url, _svcname, _conn.UniqueId, _inputs, nOut, nRs);
             _outputs.Clear();
+            _results.Clear();
             AsyncCallback acb = new AsyncCallback(EndExecute);
             req.SendRequestAsync(acb, svc);
         }
@@ -97,6 +99,10 @@ namespace com.Evvavio.TCA {
                 _outputs.Add(list[i]);
             }
 
+            if (_executeCompleted != null) {
+                _executeCompleted(this, EventArgs.Empty);
+            }
+
             // The callback receives the object passed to BeginExecute, wrapped in
             // TcaServiceResult.
             _executeCompletedCallback(new TcaServiceResult(reqres.Service));
@@ -109,6 +115,7 @@ namespace com.Evvavio.TCA {
             }
             List<String> list = TcaHttpRequest.SendRequest(_conn.Url, _svcname, _conn.UniqueId, _inputs, nOut, nRs);
             _outputs.Clear();
+            _results.Clear();
             int i=0;
             List<string> reslist = new List<string>(nRs);
             foreach (String s in list) {

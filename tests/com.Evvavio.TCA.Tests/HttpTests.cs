@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using com.Evvavio.TCA;
 using Xunit;
 
@@ -52,6 +53,12 @@ namespace com.Evvavio.TCA.Tests
 			echo.Execute();
 			Assert.Equal("a&b=c d", echo.getOutputStr(0));
 			Assert.NotEqual(first, con.UniqueId);
+
+			// A service whose inputs were never declared goes with none.
+			TCAService bare = con.Service("echo");
+			bare.DeclareParamNo(ParamUsage.OUT, 1);
+			bare.Execute();
+			Assert.Equal("", bare.getOutputStr(0));
 			con.Disconnect();
 		}
 
@@ -112,6 +119,16 @@ namespace com.Evvavio.TCA.Tests
 				s.Write(body, 0, body.Length);
 			WebException e = Assert.Throws<WebException>(() => post.GetResponse());
 			Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)e.Response).StatusCode);
+
+			// A failed HTTP call reaches the caller instead of leaving it waiting.
+			TCAService lost = Declare(TCAConnection.OpenConnection("http://127.0.0.1:8088/nosuch.ashx"), "echo", 1, 1, 0);
+			Task<Exception> call = Task.Run(() => Record.Exception(() => lost.Execute()));
+			Assert.True(call.Wait(30000));
+			Assert.IsType<TCAException>(call.Result);
+			TCAConnection refused = TCAConnection.OpenConnection("http://127.0.0.1:" + TcpTests.FreePort() + "/tca.ashx");
+			call = Task.Run(() => Record.Exception(() => refused.Disconnect()));
+			Assert.True(call.Wait(30000));
+			Assert.IsType<TCAException>(call.Result);
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -28,7 +29,7 @@ namespace com.Evvavio.TCA.Tests
 			return svc.getOutputStr(0);
 		}
 
-		static int FreePort()
+		internal static int FreePort()
 		{
 			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
 			l.Start();
@@ -52,7 +53,7 @@ namespace com.Evvavio.TCA.Tests
 		}
 
 		[Fact]
-		public void DsnIsLookedUpInUsersThenLocalMachineThenWow6432NodeThenLocalhost()
+		public void DsnIsLookedUpInCurrentUserThenLocalMachineThenWow6432NodeThenLocalhost()
 		{
 			string dsn = "TcaTestDsn" + Guid.NewGuid().ToString("N");
 			string key = "Software\\Evvavio\\TCF_Client\\" + dsn;
@@ -61,15 +62,15 @@ namespace com.Evvavio.TCA.Tests
 			try
 			{
 				// Ports where nothing listens: the error names the host and port that the key held.
-				Registry.Users.CreateSubKey(key).SetValue("HostName", Host);
-				Registry.Users.OpenSubKey(key, true).SetValue("Port", users.ToString());
+				Registry.CurrentUser.CreateSubKey(key).SetValue("HostName", Host);
+				Registry.CurrentUser.OpenSubKey(key, true).SetValue("Port", users.ToString());
 				Registry.LocalMachine.CreateSubKey(key).SetValue("HostName", Host);
 				Registry.LocalMachine.OpenSubKey(key, true).SetValue("Port", machine);
 				Registry.LocalMachine.CreateSubKey(wowKey).SetValue("HostName", Host);
 				Registry.LocalMachine.OpenSubKey(wowKey, true).SetValue("Port", wow.ToString());
 
 				Assert.Contains(Host + ":" + users, Assert.Throws<TCAException>(() => TCAConnection.OpenConnection(dsn)).Message);
-				Registry.Users.DeleteSubKeyTree(key);
+				Registry.CurrentUser.DeleteSubKeyTree(key);
 				Assert.Contains(Host + ":" + machine, Assert.Throws<TCAException>(() => new TCAConnection().Connect(dsn)).Message);
 				Registry.LocalMachine.DeleteSubKeyTree(key);
 				Assert.Contains(Host + ":" + wow, Assert.Throws<TCAException>(() => TCAConnection.OpenConnection(dsn)).Message);
@@ -81,7 +82,7 @@ namespace com.Evvavio.TCA.Tests
 			}
 			finally
 			{
-				Registry.Users.DeleteSubKeyTree(key, false);
+				Registry.CurrentUser.DeleteSubKeyTree(key, false);
 				Registry.LocalMachine.DeleteSubKeyTree(key, false);
 				Registry.LocalMachine.DeleteSubKeyTree(wowKey, false);
 			}
@@ -138,7 +139,10 @@ namespace com.Evvavio.TCA.Tests
 			svc.Execute();
 			Assert.Equal(-42, svc.getOutputInt(0));
 
+			CultureInfo saved = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
 			svc.setInputDec(0, 12.5m);
+			Thread.CurrentThread.CurrentCulture = saved;
 			svc.Execute();
 			Assert.Equal(12.5m, svc.getOutputDec(0));
 
@@ -155,6 +159,10 @@ namespace com.Evvavio.TCA.Tests
 			Assert.True(svc.getOutputBool(0));
 
 			byte[] bin = new byte[] { 0, 0, 7, 1, 0, 255, 0 };
+			svc.setInputBin(0, bin);
+			svc.Execute();
+			Assert.Equal(bin, svc.getOutputBin(0));
+			bin = new byte[300];
 			svc.setInputBin(0, bin);
 			svc.Execute();
 			Assert.Equal(bin, svc.getOutputBin(0));
@@ -257,8 +265,8 @@ namespace com.Evvavio.TCA.Tests
 			svc.DeclareParam("text", 1, ParamUsage.IN);
 			svc.DeclareParam("nosuch", 2, ParamUsage.IN);
 			svc.DeclareParamNo(ParamUsage.OUT, 2);
-			svc.DeclareParam("count", 0, ParamUsage.OUT);
-			svc.DeclareParam("nosuch", 1, ParamUsage.OUT);
+			svc.DeclareParam("nosuch", 0, ParamUsage.OUT);
+			svc.DeclareParam("count", 1, ParamUsage.OUT);
 			svc.DeclareParamNo(ParamUsage.RSET, 2);
 			svc.DeclareParam("word", 0, ParamUsage.RSET);
 			svc.DeclareParam("pos", 1, ParamUsage.RSET);
@@ -267,11 +275,16 @@ namespace com.Evvavio.TCA.Tests
 			svc.setInputStr(1, "x;y");
 			svc.setInputStr(2, "ignored");
 			svc.Execute();
-			Assert.Equal(2, svc.getOutputInt(0));
-			Assert.Throws<TCAException>(() => svc.getOutputStr(1));
+			Assert.Equal(2, svc.getOutputInt(1));
+			Assert.Throws<TCAException>(() => svc.getOutputStr(0));
 			Assert.True(svc.More());
 			Assert.Equal("x", svc.getResultStr(0));
 			Assert.Equal("1", svc.getResultStr(1));
+
+			// By name, a parameter takes its own server slot whatever the declared numbers are.
+			svc.setInputValue("text", "p;q;r");
+			svc.Execute();
+			Assert.Equal("3", svc.getOutputValue("count"));
 			con.Disconnect();
 		}
 

@@ -53,7 +53,7 @@ namespace Evvavio.Tca
 			if(subkey == null){
 				throw new TcaNoClientException("Client not found");
 			}
-			Connect(subkey.GetValue("HostName").ToString(),
+			using (subkey) Connect(subkey.GetValue("HostName").ToString(),
 					 Convert.ToInt32(subkey.GetValue("Port")) );
 		}
 		public void Connect( string dsn )
@@ -91,7 +91,7 @@ namespace Evvavio.Tca
 			lock(buffer)
 			{
 				buffer.Connect(host, port);
-				buffer.PutCmd("connect");
+				buffer.PutCmd(reconnect ? "reconnect" : "connect");
 				buffer.PutString(host);
 				buffer.PutString("8"); // version
 				buffer.PutString(".Net"); // os

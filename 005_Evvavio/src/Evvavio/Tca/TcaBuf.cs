@@ -363,8 +363,8 @@ namespace Evvavio.Tca {
 
 
         public bool Empty {
-            // This compares against the buffer capacity, not against used.
-            get { return pos >=size; }
+            // True once every byte of the received data has been read.
+            get { return pos >=used; }
         }
     }
 }

@@ -80,7 +80,7 @@ namespace com.Evvavio.TCA {
 			// fall back to the next location. Other failures pass straight through, such as a
 			// missing HostName value or a Port that does not convert.
 			if(clientKey != null) {
-                Connect(clientKey.GetValue("HostName").ToString(),
+                using(clientKey) Connect(clientKey.GetValue("HostName").ToString(),
 						Convert.ToInt32(clientKey.GetValue("Port"))
 					   );
 			}
@@ -92,7 +92,7 @@ namespace com.Evvavio.TCA {
 		/// <summary>
 		///   Connect to the client with the given name.
 		///
-		///   <p>First look in the HKEY_USERS registry section,
+		///   <p>First look in the HKEY_CURRENT_USER registry section,
 		///   then in HKEY_LOCAL_MACHINE.
 		///   In both cases assume the registry contains subkeys
 		///   Software\Evvavio\TCF_Client\<i>name</i>,
@@ -111,11 +111,11 @@ namespace com.Evvavio.TCA {
 		/// <see cref="ConnectKey"/>
 		/// <see cref="Connect(string, int)"/>
 		public void Connect(String dsn) {
-			// The order is the Users hive, then LocalMachine, then localhost:7563. Only
+			// The order is the CurrentUser hive, then LocalMachine, then localhost:7563. Only
 			// TCANoClientException moves the search on to the next location. A failure to connect
 			// to a location that was found is not retried elsewhere.
 			try {
-				ConnectKey(Registry.Users, dsn);
+				ConnectKey(Registry.CurrentUser, dsn);
 			} catch (TCANoClientException) {
 				try {
 					ConnectKey(Registry.LocalMachine, dsn);
@@ -187,7 +187,7 @@ namespace com.Evvavio.TCA {
 					conhandle = getInt();
 					getString();		// date, not used currently
 					String license_res = getString();
-					// Any non-empty text is treated as a licence failure. The socket stays open
+					// Any non-empty text is treated as a licence failure. The socket is closed
 					// and connected stays false, so the next call to Service will try to connect
 					// again.
 					if(license_res.Length > 0)
@@ -203,7 +203,8 @@ namespace com.Evvavio.TCA {
 			catch(TCAException te)
 			{
 				// Rethrown so that TCAExceptions from the handshake reach the caller unchanged
-				// instead of being wrapped.
+				// instead of being wrapped, once the socket is closed.
+				socket.Close();
 				throw te;
 			}
 			catch(SocketException se)
@@ -261,8 +262,8 @@ namespace com.Evvavio.TCA {
 				lock(bufferSem)
 				{
 					// The gateway is told about the disconnect and replies before the socket is
-					// closed. If that exchange fails, the socket is not closed and connected stays
-					// true.
+					// closed. If that exchange fails, the catch below closes the socket and clears
+					// connected.
 					putCmd("disconnect");
 					putInt(conhandle);
 					exchange();
@@ -270,6 +271,8 @@ namespace com.Evvavio.TCA {
 				}
 			}
 			catch(Exception e) {
+				socket.Close();
+				connected = false;
 				throw new TCAException(e.Message);
 			}
 			connected = false;
