@@ -85,8 +85,7 @@ namespace com.Evvavio.TCA {
         }
 
         /// <summary>
-        /// Shared default text encoding; TCAData and TCAService copy it into their own static
-        /// fields.
+        /// Shared default text encoding; TCAService copies it into its own static field.
         /// </summary>
         internal static System.Text.Encoding defaultEncoding = System.Text.Encoding.UTF8;
     }

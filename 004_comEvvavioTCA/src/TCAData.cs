@@ -14,7 +14,6 @@ namespace com.Evvavio.TCA {
         /// Invariant format, so decimals and doubles parse with '.' whatever the user's culture is.
         /// </summary>
         private static IFormatProvider numFormat = NumberFormatInfo.InvariantInfo;
-        private static Encoding strEnc = TCAConnection.defaultEncoding;
 
         public static String AsStr (String s) {
             return s;
