@@ -18,7 +18,7 @@ trap 'exit 130' INT TERM
 mono stubs/TcaServer/bin/Debug/net48/TcaServer.exe 7563 & pids+=($!)
 
 mkdir -p "$work/app/bin" "$work/nginx"
-cp 002_comEvvavioTCA/web.config "$work/app/"
+cp web.config "$work/app/"
 cp bin/Debug/net48/com.Evvavio.TCA.dll "$work/app/bin/"
 fastcgi-mono-server4 /applications=/:"$work/app" /socket=tcp:127.0.0.1:9009 > "$work/fastcgi.log" 2>&1 & pids+=($!)
 cat > "$work/nginx/nginx.conf" <<EOF
