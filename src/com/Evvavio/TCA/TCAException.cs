@@ -131,20 +131,20 @@ namespace com.Evvavio.TCA
 			// Lengths up to 9999 use 4 digits plus a zero byte, e.g. 123 is "0", "0123", 0. Larger
 			// lengths fill all 5 digits, e.g. 12345 is "012345".
 			int size = txSize>9999 ? 5 : 4;
-			byte[] jw = new byte[2 + size];
-			jw[0] = (byte)('0' + status);
-			jw[5] = 0;
+			byte[] hdr = new byte[2 + size];
+			hdr[0] = (byte)('0' + status);
+			hdr[5] = 0;
 			for (int i=0; i<size; i++)
 			{
 				// Digits are written right to left so the length reads most significant digit
 				// first.
-				jw[size-i] = (byte)('0' + (txSize%10));
+				hdr[size-i] = (byte)('0' + (txSize%10));
 				txSize /= 10;
 			}	
 
 			try
 			{
-				sock_write(jw, 6);
+				sock_write(hdr, 6);
 				sock_write(buffer, bused);
 			} 
 			catch (Exception e) 
@@ -163,7 +163,7 @@ namespace com.Evvavio.TCA
 			{
 				sock_read(hdr, hdr.Length);
 
-				int jr = ((int)hdr[0]) - ((int)'0');
+				int status = ((int)hdr[0]) - ((int)'0');
 				// Reads at most 5 digits and stops at the zero byte, matching both header forms.
 				for (int i=0; i<5; i++)
 				{
@@ -179,7 +179,7 @@ namespace com.Evvavio.TCA
 				sock_read(buffer, size);
 				// A non-zero status means the payload is an error message, raised once the body
 				// has been read.
-				if (jr!=0) 
+				if (status!=0) 
 					throw new TCAException(getString());
 			} 
 			catch (Exception e) 

@@ -642,62 +642,62 @@ namespace com.Evvavio.TCA
 			// Parameter descriptions start after the first two fields; the second holds the
 			// parameter count. Each parameter has a name and then four more fields, and the fourth
 			// of those is the usage digit.
-			string[] params_x=null;
+			string[] result=null;
 			int start=this.bpos;
 
 			int lastsemi=this.checkPos(this.next_semi(start));
-			int conceptsemi=this.checkPos(this.next_semi(lastsemi+1));
-			int nparams=this.checkCount(Convert.ToInt32(stringEnc.GetString(this.buffer,lastsemi+1,conceptsemi-lastsemi-1)));
+			int nextsemi=this.checkPos(this.next_semi(lastsemi+1));
+			int nparams=this.checkCount(Convert.ToInt32(stringEnc.GetString(this.buffer,lastsemi+1,nextsemi-lastsemi-1)));
 			int actual_nparams=0;
-			int first=conceptsemi+1;
+			int first=nextsemi+1;
 
 			string tmp;
 			// Two passes over the same data: the first counts the matching parameters so the array
 			// can be sized, and the second fills it.
-			for(int pil=0;pil<2;pil++) {
+			for(int pass=0;pass<2;pass++) {
 				lastsemi = first;
 		
 				for(int i=0;i < nparams ;i++) {
 					start=this.checkPos(lastsemi);
-					conceptsemi=this.checkPos(this.next_semi(start));
-					tmp=stringEnc.GetString(this.buffer,start,conceptsemi-start);
+					nextsemi=this.checkPos(this.next_semi(start));
+					tmp=stringEnc.GetString(this.buffer,start,nextsemi-start);
 		
 					
 					/* 'string', semi, 'C', semi, usage, semi.
 					  where usage is '0', '1', '2'
 					  */
-					conceptsemi=this.checkPos(this.skipn(conceptsemi+1,3));
+					nextsemi=this.checkPos(this.skipn(nextsemi+1,3));
 					if(outputs) {
 						// Outputs skip usage '1' and inputs skip usage '2', so a parameter with
 						// usage '0' appears in both lists.
-						if(this.buffer[conceptsemi]==(byte)'1') {
-							lastsemi=this.next_semi(conceptsemi)+1;
+						if(this.buffer[nextsemi]==(byte)'1') {
+							lastsemi=this.next_semi(nextsemi)+1;
 							continue;
 						}
 					} else {
-						if(this.buffer[conceptsemi]==(byte)'2') {
-							lastsemi=this.next_semi(conceptsemi)+1;
+						if(this.buffer[nextsemi]==(byte)'2') {
+							lastsemi=this.next_semi(nextsemi)+1;
 							continue;
 						}
 					}
-					if(params_x != null) {
-						params_x[actual_nparams]=tmp;
+					if(result != null) {
+						result[actual_nparams]=tmp;
 						actual_nparams++;
 					} else {
 						actual_nparams++;
 					}
-					lastsemi=this.next_semi(conceptsemi)+1;
+					lastsemi=this.next_semi(nextsemi)+1;
 				}
-				if(pil==0) {
+				if(pass==0) {
 					// Returns null, not an empty array, when nothing matches; callers treat null
 					// as zero parameters.
 					if(actual_nparams==0)
 						return null;
-					params_x= new string[actual_nparams];
+					result= new string[actual_nparams];
 					actual_nparams=0;
 				}
 			}
-			return params_x;
+			return result;
 		}
 
 		/// <summary>
@@ -709,34 +709,34 @@ namespace com.Evvavio.TCA
 		/// </remarks>
 		public string[] extract_results()
 		{
-			string[] result_x=null;
+			string[] result=null;
 			int start=this.bpos;
 
 			int lastsemi=this.checkPos(this.next_semi(start));
-			int conceptsemi=this.checkPos(this.next_semi(lastsemi+1));
-			int nparams=this.checkCount(System.Convert.ToInt32(stringEnc.GetString(this.buffer,lastsemi+1,conceptsemi-lastsemi-1)));
+			int nextsemi=this.checkPos(this.next_semi(lastsemi+1));
+			int nparams=this.checkCount(System.Convert.ToInt32(stringEnc.GetString(this.buffer,lastsemi+1,nextsemi-lastsemi-1)));
 			int actual_nparams=0;
 
 			// Moves past the 5*nparams parameter fields and one more field to reach the result
 			// column count.
-			lastsemi = this.checkPos(this.skipn(conceptsemi+1,5*nparams+1));
+			lastsemi = this.checkPos(this.skipn(nextsemi+1,5*nparams+1));
 		
-			conceptsemi=this.checkPos(this.next_semi(lastsemi));
-			actual_nparams=this.checkCount(Convert.ToInt32(stringEnc.GetString(this.buffer,lastsemi,conceptsemi-lastsemi)));
+			nextsemi=this.checkPos(this.next_semi(lastsemi));
+			actual_nparams=this.checkCount(Convert.ToInt32(stringEnc.GetString(this.buffer,lastsemi,nextsemi-lastsemi)));
 		
 			if(actual_nparams==0)
 				return null;
 		
-			result_x=new string[actual_nparams];
-			lastsemi = conceptsemi+1;
+			result=new string[actual_nparams];
+			lastsemi = nextsemi+1;
 		
 			for(int i=0;i < actual_nparams ;i++) {
 				start=this.checkPos(lastsemi);
-				conceptsemi=this.checkPos(this.next_semi(start));
-				result_x[i]=stringEnc.GetString(this.buffer,start,conceptsemi-start);
-				lastsemi=this.skipn(conceptsemi+1,3);
+				nextsemi=this.checkPos(this.next_semi(start));
+				result[i]=stringEnc.GetString(this.buffer,start,nextsemi-start);
+				lastsemi=this.skipn(nextsemi+1,3);
 			}
-			return result_x;
+			return result;
 		}
 
 		/// <summary>
