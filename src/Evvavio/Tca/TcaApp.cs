@@ -23,9 +23,9 @@ namespace Evvavio.Tca
 		}
 		protected TcaApp(SerializationInfo info, StreamingContext context)
 		{
-			host = (string)info.GetString("host");
-			port = Convert.ToInt32(info.GetInt32("port"));
-			uniqueId = (string)info.GetString("uniqueId");
+			host = info.GetString("host");
+			port = info.GetInt32("port");
+			uniqueId = info.GetString("uniqueId");
 			// Deserializing reattaches straight away with the stored uniqueId, so a restored
 			// object is connected again or the constructor throws.
 			Connect( host, port, uniqueId, true );

@@ -202,7 +202,7 @@ namespace Evvavio.Tca {
         /// <param name="b">Byte string to put in.</param>
         public void PutStringBytes( byte[] b ) {
             PutBytes(b);
-            PutByte((byte)0);
+            PutByte(0);
         }
 
 
@@ -268,7 +268,7 @@ namespace Evvavio.Tca {
             // For 42 bytes and status 0, the header is "00042" followed by a zero byte.
             int numLenChars = len > 9999 ? 5 : 4;
             byte[] hbuf = new byte[2 + numLenChars];
-            hbuf[0] = (byte)(status + (byte)'0');
+            hbuf[0] = (byte)(status + '0');
             hbuf[5] = 0;
             for( i = 0; i < numLenChars; i++ ) {
                 hbuf[( numLenChars - i )] = ( byte )( ( len % 10 ) + '0' );

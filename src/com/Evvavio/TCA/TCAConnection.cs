@@ -326,8 +326,7 @@ namespace com.Evvavio.TCA
 			if (!connected)
 				default_connect();
 
-			TCAService svc = new TCAService(this, svcname);	
-			return svc;
+			return new TCAService(this, svcname);
 		}
 
 		public int LogLevel

@@ -91,8 +91,7 @@ namespace com.Evvavio.TCA
 
 			// Chars become bytes through the shared encoding; ISO-8859-1 maps chars 0-255 to the
 			// same byte values.
-			byte[] res = TcaProtocol.getEncoding().GetBytes(newca);
-			return res;
+			return TcaProtocol.getEncoding().GetBytes(newca);
 		}
 	}
 }

@@ -163,13 +163,13 @@ namespace com.Evvavio.TCA
 			{
 				sock_read(hdr, hdr.Length);
 
-				int status = ((int)hdr[0]) - ((int)'0');
+				int status = hdr[0] - '0';
 				// Reads at most 5 digits and stops at the zero byte, matching both header forms.
 				for (int i=0; i<5; i++)
 				{
 					if (hdr[1+i]==0) break;
 					size *= 10;
-					size += ((int)hdr[1+i] - (int)'0');
+					size += hdr[1+i] - '0';
 				}
 				// The buffer must hold the whole payload; it is reused for the reply and
 				// overwrites the request.

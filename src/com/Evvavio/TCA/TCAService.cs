@@ -717,8 +717,7 @@ namespace com.Evvavio.TCA
 				lo.Add(Convert.ToChar(1 + nnulls));      
 			}
 
-			char[] newca = new char[lo.Count];
-			newca = (char[])lo.ToArray(typeof(char));
+			char[] newca = (char[])lo.ToArray(typeof(char));
 			return new string(newca, 0, newca.Length);
 		}
 

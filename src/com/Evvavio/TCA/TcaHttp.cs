@@ -76,8 +76,7 @@ namespace com.Evvavio.TCA
                 {
                     using (StreamReader sr = new StreamReader(stream))
                     {
-                        string[] results = DeserializeRequest(sr.ReadToEnd());
-                        return new List<string>(results);
+                        return new List<string>(DeserializeRequest(sr.ReadToEnd()));
                     }
                 }
             }

@@ -138,9 +138,7 @@ namespace com.Evvavio.TCA {
                 }
                 using (Stream strm = rsp.GetResponseStream()) {
                     using (StreamReader rdr = new StreamReader(strm)) {
-                        String result2 = rdr.ReadToEnd();
-                        String [] results = DeserializeRequest(result2);
-                        _outputs = new List<string>(results);
+                        _outputs = new List<string>(DeserializeRequest(rdr.ReadToEnd()));
                         // Set before the callback so a handler already sees IsComplete true.
                         complete = true;
                         _callback(this);

@@ -93,9 +93,7 @@ namespace com.Evvavio.TCA
                 _conn.UniqueId, _inputs, nOut, nRs);
             _outputs.Clear();
             _results.Clear();
-            AsyncCallback httpCallback = new AsyncCallback(EndExecute);
-
-            tReq.SendRequestAsync(httpCallback, svc);
+            tReq.SendRequestAsync(new AsyncCallback(EndExecute), svc);
         }
 
         private void EndExecute(IAsyncResult result)

@@ -195,7 +195,7 @@ namespace com.Evvavio.TCA
 			} catch (SocketException e) {
 				throw new TCAException("Connect problem. (" +
 					host + ":" + port + ") Winsock error: " + e.ErrorCode,
-					(Exception)e);
+					e);
 			}
 		}
 
@@ -310,8 +310,7 @@ namespace com.Evvavio.TCA
 			if(!this.connected) {
 				this.default_connect();
 			}
-			TCAService  s = new TCAService(this,svcname);
-			return s;
+			return new TCAService(this,svcname);
 		}
 
 		/// <summary>
@@ -371,12 +370,12 @@ namespace com.Evvavio.TCA
 			byte[]  prefix = new byte[2+st_len];
 			int i;
 
-			prefix[0]=(byte)((int)('0')+status);
+			prefix[0]=(byte)('0'+status);
 			// This 0 byte ends the 4-digit length. A 5-digit length overwrites it in the loop
 			// below.
 			prefix[5]=0;
 			for(i=0;i < st_len;i++) {
-				prefix[st_len-i]=(byte)((byte)'0' + (byte)(len % 10));
+				prefix[st_len-i]=(byte)('0' + len % 10);
 				len /= 10;
 			}
 			try {
@@ -395,11 +394,11 @@ namespace com.Evvavio.TCA
 				this.sock_read(rbuf,rbuf.Length);
 				// Reads the same 6-byte header: status, then up to 5 length digits that stop at a
 				// 0 byte. Any other non-digit byte is rejected.
-				int status=rbuf[0]-(byte)'0';
+				int status=rbuf[0]-'0';
 				for (int i=0;i<5;i++) {
-					if(rbuf[1+i]==(byte)'\0')
+					if(rbuf[1+i]=='\0')
 						break;
-					int digit=rbuf[1+i] - (byte)'0';
+					int digit=rbuf[1+i] - '0';
 					if(digit < 0 || digit > 9) {
 						throw new TCAException("invalid message header");
 					}
@@ -670,12 +669,12 @@ namespace com.Evvavio.TCA
 					if(outputs) {
 						// Outputs skip usage '1' and inputs skip usage '2', so a parameter with
 						// usage '0' appears in both lists.
-						if(this.buffer[nextsemi]==(byte)'1') {
+						if(this.buffer[nextsemi]=='1') {
 							lastsemi=this.next_semi(nextsemi)+1;
 							continue;
 						}
 					} else {
-						if(this.buffer[nextsemi]==(byte)'2') {
+						if(this.buffer[nextsemi]=='2') {
 							lastsemi=this.next_semi(nextsemi)+1;
 							continue;
 						}

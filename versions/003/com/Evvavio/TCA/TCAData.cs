@@ -10,7 +10,7 @@ namespace com.Evvavio.TCA
 	/// </summary>
 	public class TCAData
 	{
-		private static IFormatProvider numFormat = (IFormatProvider)NumberFormatInfo.InvariantInfo;
+		private static IFormatProvider numFormat = NumberFormatInfo.InvariantInfo;
 		public static string AsStr(string s)
 		{
 			return s;
@@ -39,7 +39,7 @@ namespace com.Evvavio.TCA
 		public static bool AsBool(string s)
 		{
 			// Only "1" counts as true; any other text, including "true", gives false.
-			return ((s=="1")? true:false);
+			return s=="1";
 		}
 
 		/// <summary>
@@ -63,7 +63,7 @@ namespace com.Evvavio.TCA
 							bl.Add(ca[i]); //a binary '1'
 
 						} else {
-						    for (int j=0;j < (int)ca[i]-1;j++) {
+						    for (int j=0;j < ca[i]-1;j++) {
 								//decode nulls
 								bl.Add('\0');
 							}

@@ -31,11 +31,10 @@ namespace com.Evvavio.TCA
 		{
 			this.con=con;
 			this.name=svcname;
-			byte[] b;
 			// Locks the connection's current buffer array. If the buffer is null (before any
 			// connect) lock throws, and a buffer replaced by allow() is a different lock object.
 			// Connection methods lock bufferSem, which is not this object.
-			lock(b=con.Buffer) {
+			lock(con.Buffer) {
 				this.con.putCmd("service");
 				this.con.putInt(this.con.handle());
 				this.con.putString(svcname);
@@ -128,8 +127,7 @@ namespace com.Evvavio.TCA
 		/// </summary>
 		public void drop()
 		{
-			byte[] b;
-			lock(b=con.Buffer) {
+			lock(con.Buffer) {
 				this.con.putCmd("drop");
 				this.con.putInt(this.handle);
 				this.con.exchange();
@@ -157,8 +155,7 @@ namespace com.Evvavio.TCA
 		/// </summary>
 		public void Execute(bool async)
 		{
-			byte[] b;
-			lock(b=con.Buffer) {
+			lock(con.Buffer) {
 				if(async) { 
 					this.con.putCmd("execasync");
 				} else {
@@ -196,8 +193,7 @@ namespace com.Evvavio.TCA
 		/// </summary>
 		public bool Poll()
 		{
-			byte[] b;
-			lock(b=con.Buffer) {
+			lock(con.Buffer) {
 				this.con.putCmd("poll");
 				this.con.putInt(this.handle);
 				this.con.exchange();

@@ -65,8 +65,7 @@ namespace com.Evvavio.TCA {
             TcaHttpRequest req = new TcaHttpRequest(_conn.Url, _svcname, _conn.UniqueId, _inputs, nOut, nRs);
             _outputs.Clear();
             _results.Clear();
-            AsyncCallback acb = new AsyncCallback(EndExecute);
-            req.SendRequestAsync(acb, svc);
+            req.SendRequestAsync(new AsyncCallback(EndExecute), svc);
         }
 
         void EndExecute(IAsyncResult result) {

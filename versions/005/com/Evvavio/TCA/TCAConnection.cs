@@ -325,8 +325,7 @@ namespace com.Evvavio.TCA {
 				default_connect();
 			}
 
-			TCAService serv = new TCAService(this, svcname);
-			return serv;
+			return new TCAService(this, svcname);
 		}
 
 		/// <summary>
@@ -633,7 +632,7 @@ namespace com.Evvavio.TCA {
 		public void putString(String s) {
 			byte[] b = stringEnc.GetBytes(s);
 			putBytes(b);
-			putByte( ( byte )0 );
+			putByte(0);
 		}
 
 		/// <summary>
