@@ -22,7 +22,7 @@ namespace com.Evvavio.TCA
     } //ParamUsage
 
     /// <summary>
-    /// An interface to be implemented by protocol/transport layer objects.  For an example, see TcpProtocol.
+    /// An interface to be implemented by protocol/transport layer objects.  For an example, see TcaProtocol.
     /// </summary>
     internal interface IProtocol
     {

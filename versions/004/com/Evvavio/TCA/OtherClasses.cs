@@ -54,7 +54,7 @@ namespace com.Evvavio.TCA
         public override void Disconnect()
         {
             TcaHttpRequest.SendRequest(
-                _url, "__disconnect", UniqueId,
+                _url, TcaHttpRequest.DISCONNECT, UniqueId,
                 new List<string>(), 0, 0
                 );
             UniqueId = "";
