@@ -11,7 +11,7 @@ using Xunit;
 namespace com.Evvavio.TCA.Tests
 {
 	/// <summary>
-	/// The HTTP tunnel's jobs, against TcaHttp as the README's test command hosts it in front of the stand-in.
+	/// Tests of the HTTP tunnel, against TcaHttp as the README's test command hosts it in front of the stand-in.
 	/// </summary>
 	public class HttpTests
 	{

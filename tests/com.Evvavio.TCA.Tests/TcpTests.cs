@@ -14,7 +14,7 @@ using Xunit;
 namespace com.Evvavio.TCA.Tests
 {
 	/// <summary>
-	/// The TCP jobs, against the stand-in TCA server that the README's test command starts on 127.0.0.1:7563.
+	/// Tests over TCP, against the stand-in TCA server that the README's test command starts on 127.0.0.1:7563.
 	/// </summary>
 	public class TcpTests
 	{
